@@ -36,12 +36,12 @@ namespace ShellComm
         public GEL211ModularDevice(SerialPortAsync serialPort) : this()
         {
             this.serialPort = serialPort;
+            this.PortName = serialPort.PortName;
         }
 
         public async Task OpenAsync()
         {
-            // Opening needs a port name even when a SerialPortAsync was passed in, because the
-            // name is checked before the existing port is reused.
+            // Opening needs a port name; a SerialPortAsync passed in brings its own.
             if (PortName == null)
                 throw new System.IO.IOException("Port name not specified!");
 
