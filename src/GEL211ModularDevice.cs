@@ -207,6 +207,7 @@ namespace ShellComm
             {
                 var positionValue = r.Match(response).Groups[1].Value;
                 uint position = Convert.ToUInt32(positionValue);
+                Position = position;
 
                 return position;
             }
