@@ -341,7 +341,7 @@ namespace ShellComm
                 }
                 throw;
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is CommandFailedException))
             {
                 Console.WriteLine(" => Exception");
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
