@@ -715,7 +715,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set channel, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
@@ -736,7 +736,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set LAP mode, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
@@ -764,7 +764,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set WIFI SSID, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
@@ -794,7 +794,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set DHCP modes, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
@@ -822,7 +822,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set WIFI passphrase, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
@@ -848,7 +848,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set IP address, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
@@ -874,7 +874,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set gateway IP address, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
@@ -900,7 +900,7 @@ namespace ShellComm
                     throw new ArgumentException("Could not set subnet mask, error code " + result);
                 }
             }
-            catch (Exception e)
+            catch (Exception e) when (!(e is ArgumentException))
             {
                 throw new UnexpectedResponseException("Could not parse: " + response, e);
             }
