@@ -104,8 +104,8 @@ namespace ShellComm
                 string escapedPort = p.Replace("\\", "\\\\").Replace("'", "\\'");
                 using (ManagementObjectSearcher mos = new ManagementObjectSearcher("SELECT * FROM WIN32_SerialPort WHERE DeviceID='" + escapedPort + "'"))
                 {
-                    List<ManagementBaseObject> ManObjReturn = mos.Get().Cast<ManagementBaseObject>().ToList();
-                    foreach (var port in ManObjReturn)
+                    List<ManagementBaseObject> managementObjects = mos.Get().Cast<ManagementBaseObject>().ToList();
+                    foreach (var port in managementObjects)
                     {
                         // Only ports whose WMI caption contains "GEL 211M" are returned. A port
                         // that WMI does not list under Win32_SerialPort adds nothing, so the
@@ -263,8 +263,8 @@ namespace ShellComm
 
             try
             {
-                var positionValue = r.Match(response).Groups[1].Value;
-                int result = Convert.ToInt32(positionValue);
+                var resultValue = r.Match(response).Groups[1].Value;
+                int result = Convert.ToInt32(resultValue);
 
                 if (result == 0)
                 {
@@ -1023,12 +1023,12 @@ namespace ShellComm
 
             if (result == 0)
             {
-                var matches = r.Match(response);
+                var match = r.Match(response);
 
-                var tw28Hysteresis = Convert.ToInt32(matches.Groups[2].Value);
+                var tw28Hysteresis = Convert.ToInt32(match.Groups[2].Value);
                 // When the device does not print a turning-direction line, 65535 is returned as
                 // the value.
-                var turnDirHysteresis = matches.Groups[4].Value != "" ? Convert.ToInt32(r.Match(response).Groups[4].Value) : 65535;
+                var turnDirHysteresis = match.Groups[4].Value != "" ? Convert.ToInt32(match.Groups[4].Value) : 65535;
 
                 return new HysteresisConfiguration(tw28Hysteresis, turnDirHysteresis);
             }
