@@ -61,7 +61,7 @@ namespace ShellComm
             {
                 // The command succeeds as soon as the reply contains the given text. A timeout is
                 // turned into an UnexpectedResponseException.
-                var response = await shellProtocol.SendAwaitResponseAsync(command, received => received.Contains(demandResponse));
+                await shellProtocol.SendAwaitResponseAsync(command, received => received.Contains(demandResponse));
             }
             catch (System.TimeoutException e)
             {
@@ -399,10 +399,7 @@ namespace ShellComm
 
             try
             {
-                var resultValue = r.Match(response).Groups[1].Value;
-                string result = resultValue;
-
-                return result;
+                return r.Match(response).Groups[1].Value;
             }
             catch (Exception e)
             {
@@ -465,8 +462,8 @@ namespace ShellComm
             {
                 ProductionInfo info = new ProductionInfo
                 {
-                    ConfigurationValid = r.Match(response).Groups[1].Value == "1" ? true : false,
-                    Tampered = r.Match(response).Groups[2].Value == "1" ? true : false,
+                    ConfigurationValid = r.Match(response).Groups[1].Value == "1",
+                    Tampered = r.Match(response).Groups[2].Value == "1",
                     SerialNumber = uint.Parse(r.Match(response).Groups[3].Value),
                     TypeCode = r.Match(response).Groups[4].Value
                 };
@@ -627,10 +624,10 @@ namespace ShellComm
             {
                 NetworkConfig networkConfig = new NetworkConfig
                 {
-                    wifiLap = r.Match(response).Groups[1].Value == "1" ? true : false,
+                    wifiLap = r.Match(response).Groups[1].Value == "1",
                     wifiChannel = uint.Parse(r.Match(response).Groups[2].Value),
-                    dhcpServer = r.Match(response).Groups[3].Value == "1" ? true : false,
-                    dhcpClient = r.Match(response).Groups[4].Value == "1" ? true : false,
+                    dhcpServer = r.Match(response).Groups[3].Value == "1",
+                    dhcpClient = r.Match(response).Groups[4].Value == "1",
                     wifiSsid = r.Match(response).Groups[5].Value,
                     wifiPassphrase = r.Match(response).Groups[6].Value,
                     ipAddress = r.Match(response).Groups[7].Value,
@@ -774,7 +771,7 @@ namespace ShellComm
         {
             // Any string that IPAddress.TryParse accepts passes this check, whether it is IPv4 or
             // IPv6.
-            return !string.IsNullOrEmpty(strIP) && System.Net.IPAddress.TryParse(strIP, out IPAddress address);
+            return !string.IsNullOrEmpty(strIP) && IPAddress.TryParse(strIP, out _);
         }
 
         public async Task SetNetworkDhcpAsync(bool enableDhcpServer, bool enableDhcpClient)
@@ -947,14 +944,14 @@ namespace ShellComm
 
                 progress?.Report(response.output);
 
-                System.Threading.Thread.Sleep(100);
+                Thread.Sleep(100);
 
             } while (!response.successConditionMet);
 
             var match = r.Match(response.output);
             // Only an exact code of "0" counts as success; any other value, including a positive
             // one, throws CommandFailedException.
-            if (match.Groups[2].Value.ToString() != "0")
+            if (match.Groups[2].Value != "0")
                 throw new CommandFailedException(response.output);
 
             progress?.Report(response.output);
