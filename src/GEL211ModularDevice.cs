@@ -454,7 +454,7 @@ namespace ShellComm
         {
             // The serial number may be empty in the pattern, but uint.Parse then fails and an
             // UnexpectedResponseException is raised.
-            Regex r = new Regex(@"Configuration valid: (\d)\nTampered bit: (\d)\n\Serial number: (\d*)\nType code: (\S*)");
+            Regex r = new Regex(@"Configuration valid: (\d)\nTampered bit: (\d)\nSerial number: (\d*)\nType code: (\S*)");
 
             string response = await shellProtocol.SendAwaitResponseAsync("get_lb_production", received => r.Match(received).Success, 200);
 
